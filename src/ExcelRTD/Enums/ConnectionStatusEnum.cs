@@ -1,0 +1,11 @@
+namespace MarketProject.Excel.Enums
+{
+    public enum ConnectionStatusEnum
+    {
+        Disconnected,
+        Connecting,
+        Connected,
+        AccessDenied,
+        ConnectionFailed
+    }
+}
