@@ -27,8 +27,6 @@ namespace ExcelDna.Integration
     {
         #region Private Fields
 
-        // Excel makes its RTD calls from its one calculation thread
-        private static readonly object calculation = new object();
         // started servers by ProgId: one whose ServerStart failed is not started again, and its cells show #N/A
         private static readonly Dictionary<string, ExcelRtdServer> servers = new Dictionary<string, ExcelRtdServer>();
         private static readonly HashSet<ExcelRtdServer> failed = new HashSet<ExcelRtdServer>();
@@ -43,32 +41,29 @@ namespace ExcelDna.Integration
         /// </summary>
         public static object RTD(string progId, string server, params string[] topicInfo)
         {
-            lock (calculation)
+            if (!servers.TryGetValue(progId, out var rtdServer))
             {
-                if (!servers.TryGetValue(progId, out var rtdServer))
-                {
-                    // the add-in's assemblies are those built against this library
-                    var type = AppDomain.CurrentDomain.GetAssemblies()
-                        .Where(a => a.GetReferencedAssemblies().Any(n => n.Name == typeof(XlCall).Assembly.GetName().Name))
-                        .SelectMany(a => a.GetTypes())
-                        .First(t => t.GetCustomAttribute<ProgIdAttribute>()?.Value == progId);
-                    servers[progId] = rtdServer = (ExcelRtdServer)Activator.CreateInstance(type);
-                    if (!rtdServer.ServerStart())
-                        failed.Add(rtdServer);
-                }
-                if (failed.Contains(rtdServer))
-                    return null;
-
-                var key = progId + "\n" + string.Join("\n", topicInfo);
-                if (!topics.TryGetValue(key, out var topic))
-                {
-                    // Excel numbers the topics from 0 in the order it first meets them
-                    topics[key] = topic = new Topic(topics.Count);
-                    var newValues = true;
-                    topic.UpdateValue(rtdServer.ConnectData(topic, topicInfo.ToList(), ref newValues));
-                }
-                return topic.Value;
+                // the add-in's assemblies are those built against this library
+                var type = AppDomain.CurrentDomain.GetAssemblies()
+                    .Where(a => a.GetReferencedAssemblies().Any(n => n.Name == typeof(XlCall).Assembly.GetName().Name))
+                    .SelectMany(a => a.GetTypes())
+                    .First(t => t.GetCustomAttribute<ProgIdAttribute>()?.Value == progId);
+                servers[progId] = rtdServer = (ExcelRtdServer)Activator.CreateInstance(type);
+                if (!rtdServer.ServerStart())
+                    failed.Add(rtdServer);
             }
+            if (failed.Contains(rtdServer))
+                return null;
+
+            var key = progId + "\n" + string.Join("\n", topicInfo);
+            if (!topics.TryGetValue(key, out var topic))
+            {
+                // Excel numbers the topics from 0 in the order it first meets them
+                topics[key] = topic = new Topic(topics.Count);
+                var newValues = true;
+                topic.UpdateValue(rtdServer.ConnectData(topic, topicInfo.ToList(), ref newValues));
+            }
+            return topic.Value;
         }
 
         #endregion
