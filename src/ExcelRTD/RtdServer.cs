@@ -38,6 +38,7 @@ namespace MarketProject.Excel
         public static List<AssetsInfoModel> results = new List<AssetsInfoModel>();
         public static ConnectionStatusEnum connectionStatus = ConnectionStatusEnum.Disconnected;
         private System.Timers.Timer recoTimer;
+        private HubConnection hubConnection;
 
         #endregion
 
@@ -66,6 +67,9 @@ namespace MarketProject.Excel
                 // require connect parameters delay
                 if (loginModel.Email is null)
                     Thread.Sleep(2000);
+
+                // the reconnect timer connects again only when these parameters change
+                oldLogin = new LoginModel { Url = loginModel.Url, Email = loginModel.Email, Password = loginModel.Password };
                 return ConnectToHub();
             }
             catch (Exception)
@@ -83,12 +87,22 @@ namespace MarketProject.Excel
                 oldLogin.Url = loginModel.Url;
                 oldLogin.Email = loginModel.Email;
                 oldLogin.Password = loginModel.Password;
-                ConnectToHub();
+                try
+                {
+                    ConnectToHub();
+                }
+                catch (Exception)
+                {
+                    UpdateConnectionStatus(ConnectionStatusEnum.ConnectionFailed);
+                }
             }
         }
 
         private bool ConnectToHub()
         {
+            // the connection of the former login parameters is let go, whatever this login gives
+            Interlocked.Exchange(ref hubConnection, null)?.DisposeAsync();
+
             var IsAuthenticated = AuthenticateUser(loginModel.Email, loginModel.Password, out Cookie returnedCookie);
 
             // if the authenticate success, connect to the server
@@ -104,13 +118,28 @@ namespace MarketProject.Excel
                 // Connection is shutting down
                 connection.Closed += async (error) =>
                 {
-                    UpdateConnectionStatus(connection.State);
-
-                    // Re-connect countdown
-                    await Task.Delay(new Random().Next(0, 5) * 1000);
-                    await connection.StartAsync();
+                    // a connection that a later login let go is not started again
+                    if (connection != hubConnection)
+                        return;
 
                     UpdateConnectionStatus(connection.State);
+
+                    // Re-connect countdown, again after each failed attempt
+                    while (connection == hubConnection && connection.State == HubConnectionState.Disconnected)
+                    {
+                        await Task.Delay(new Random().Next(0, 5) * 1000);
+                        try
+                        {
+                            await connection.StartAsync();
+                        }
+                        catch (Exception)
+                        {
+                            // the server is still out of reach
+                        }
+                    }
+
+                    if (connection == hubConnection)
+                        UpdateConnectionStatus(connection.State);
                 };
 
                 // Server sends data
@@ -128,6 +157,9 @@ namespace MarketProject.Excel
                     // process data
                     GetAssetsInfo(assetInfo);
                 });
+
+                // keep this connection, and let go one that another login made meanwhile
+                Interlocked.Exchange(ref hubConnection, connection)?.DisposeAsync();
 
                 // user connect and wait for server
                 connection.StartAsync().Wait();

@@ -22,26 +22,25 @@ namespace MarketProject.Excel.Tests
         public const string Email = "trader@example.com";
         public const string Password = "secret";
         public readonly string DataFile = Path.GetTempFileName();
+        public readonly string Url = $"http://127.0.0.1:{FreePort()}";
         public readonly Lazy<List<string>> Statuses;
 
         #endregion
 
-        private readonly Process server;
+        private Process server;
 
         public MarketServerFixture()
         {
             WriteData(12.5);
-            var url = $"http://127.0.0.1:{FreePort()}";
-            var serverDirectory = AppDomain.CurrentDomain.BaseDirectory
-                .Replace(Path.Combine("tests", "ExcelRTD.Tests"), Path.Combine("stubs", "MarketServer")).Replace("net48", "net10.0");
-            server = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(serverDirectory, "MarketServer.dll")}\" --urls {url} --data \"{DataFile}\"") { UseShellExecute = false });
-            Until(() => { try { new TcpClient("127.0.0.1", new Uri(url).Port).Close(); return true; } catch (SocketException) { return false; } });
+            StartServer();
 
-            // a URL where nothing listens, then a wrong password, then the right one, as the user corrects the sheet
+            // a URL where nothing listens, then a wrong password, then the right one, as the user corrects the sheet;
+            // then a URL where nothing listens once more, and the right one again
+            var nowhere = $"http://127.0.0.1:{FreePort()}";
             Statuses = new Lazy<List<string>>(() =>
             {
-                var statuses = new List<string> { (string)RtdLogin.Login($"http://127.0.0.1:{FreePort()}", Email, Password) };
-                foreach (var password in new[] { "wrong", Password })
+                var statuses = new List<string> { (string)RtdLogin.Login(nowhere, Email, Password) };
+                foreach (var (url, password) in new[] { (Url, "wrong"), (Url, Password), (nowhere, Password), (Url, Password) })
                 {
                     string status = statuses.Last();
                     Until(() => (status = (string)RtdLogin.Login(url, Email, password)) != statuses.Last());
@@ -49,6 +48,14 @@ namespace MarketProject.Excel.Tests
                 }
                 return statuses;
             });
+        }
+
+        public void StartServer()
+        {
+            var serverDirectory = AppDomain.CurrentDomain.BaseDirectory
+                .Replace(Path.Combine("tests", "ExcelRTD.Tests"), Path.Combine("stubs", "MarketServer")).Replace("net48", "net10.0");
+            server = Process.Start(new ProcessStartInfo("dotnet", $"\"{Path.Combine(serverDirectory, "MarketServer.dll")}\" --urls {Url} --data \"{DataFile}\"") { UseShellExecute = false });
+            Until(() => { try { new TcpClient("127.0.0.1", new Uri(Url).Port).Close(); return true; } catch (SocketException) { return false; } });
         }
 
         public void WriteData(double price)
@@ -82,9 +89,15 @@ namespace MarketProject.Excel.Tests
             return port;
         }
 
-        public void Dispose()
+        public void StopServer()
         {
             server.Kill();
+            server.WaitForExit();
+        }
+
+        public void Dispose()
+        {
+            StopServer();
             File.Delete(DataFile);
         }
     }
@@ -101,7 +114,15 @@ namespace MarketProject.Excel.Tests
         [Fact]
         public void LoginReportsFailureDenialAndConnectionAsTheParametersChange()
         {
-            Assert.Equal(new[] { "ConnectionFailed", "AccessDenied", "Connected" }, fixture.Statuses.Value);
+            Assert.Equal(new[] { "ConnectionFailed", "AccessDenied", "Connected", "ConnectionFailed", "Connected" }, fixture.Statuses.Value);
+
+            // the server is down for longer than a reconnect countdown, and the sheet connects again once it is back
+            fixture.StopServer();
+            MarketServerFixture.Until(() => (string)RtdLogin.Login(fixture.Url, MarketServerFixture.Email, MarketServerFixture.Password) != "Connected");
+            Thread.Sleep(5000);
+            fixture.StartServer();
+            MarketServerFixture.Until(() => (string)RtdLogin.Login(fixture.Url, MarketServerFixture.Email, MarketServerFixture.Password) == "Connected");
+            Assert.Equal("Connected", RtdLogin.Login(fixture.Url, MarketServerFixture.Email, MarketServerFixture.Password));
         }
 
         [Fact]
@@ -119,6 +140,13 @@ namespace MarketProject.Excel.Tests
             fixture.WriteData(13.75);
             MarketServerFixture.Until(() => Equals((stocks = RtdAssets.Assets("Stocks"))[1, 2], 13.75));
             Assert.Equal(new object[,] { { "#", "Symbol", "Price" }, { "1", "ACME", 13.75 } }, stocks);
+
+            // a refused login lets the former connection go, so the edits stop reaching the sheet
+            MarketServerFixture.Until(() => (string)RtdLogin.Login(fixture.Url, MarketServerFixture.Email, "wrong") == "AccessDenied");
+            fixture.WriteData(15);
+            Thread.Sleep(3000);
+            Assert.Equal(13.75, RtdAssets.Assets("Stocks")[1, 2]);
+            MarketServerFixture.Until(() => (string)RtdLogin.Login(fixture.Url, MarketServerFixture.Email, MarketServerFixture.Password) == "Connected");
         }
     }
 }
