@@ -103,10 +103,10 @@ namespace MarketProject.Excel
             // the connection of the former login parameters is let go, whatever this login gives
             Interlocked.Exchange(ref hubConnection, null)?.DisposeAsync();
 
-            var IsAuthenticated = AuthenticateUser(loginModel.Email, loginModel.Password, out Cookie returnedCookie);
+            var isAuthenticated = AuthenticateUser(loginModel.Email, loginModel.Password, out Cookie returnedCookie);
 
             // if the authenticate success, connect to the server
-            if (IsAuthenticated)
+            if (isAuthenticated)
             {
                 var connection = new HubConnectionBuilder()
                .WithUrl($"{loginModel.Url}/hub/assets", options =>
@@ -224,12 +224,12 @@ namespace MarketProject.Excel
             List<int> topicIds = topicNames.Where(x => x.Value == assetsInfo.Name).Select(n => n.Key).ToList();
 
             // comunicate to UDF function, with the name that being used by function.
-            List<Topic> _topics_list = _topics.Where(x => topicIds.Contains(x.TopicId)).ToList();
-            if (_topics_list.Count > 0)
+            List<Topic> assetTopics = _topics.Where(x => topicIds.Contains(x.TopicId)).ToList();
+            if (assetTopics.Count > 0)
             {
-                _topics_list.ForEach(delegate (Topic ai)
+                assetTopics.ForEach(delegate (Topic topic)
                 {
-                    ai.UpdateValue(JsonConvert.SerializeObject(assetsInfo.Matrix));
+                    topic.UpdateValue(JsonConvert.SerializeObject(assetsInfo.Matrix));
                 });
             }
         }
