@@ -289,8 +289,7 @@ namespace MarketProject.Excel
             // Save the topic, we will notify Excel by calling UpdateValue on it when new data arrives from
             // the external source.
             _topics.Add(topic);
-            object ret = null;
-            return ret;
+            return null;
         }
 
         protected override void DisconnectData(Topic topic)
